@@ -105,7 +105,7 @@ public sealed class QuerySideEffectsAnalyzer : IIncrementalGenerator
             {
                 var enabled = true;
                 if (provider.GlobalOptions.TryGetValue(
-                    "build_property.NorteNixMediatorDiagnosticsEnabled", out var v))
+                    "build_property.DSoftMediatorDiagnosticsEnabled", out var v))
                 {
                     // Only the value "false", in any letter case, turns the check off. A missing
                     // property or any other value leaves it on.
