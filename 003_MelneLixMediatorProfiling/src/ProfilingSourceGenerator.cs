@@ -2004,14 +2004,14 @@ namespace Microsoft.Extensions.DependencyInjection
                     && d.ImplementationType != timedPreType)
                 {
                     global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PreProcessorTypes.Add(d.ImplementationType);
+                        .PreProcessorTypes.Insert(0, d.ImplementationType);
                     services.RemoveAt(i);
                 }
                 else if (svcOpen == postType && d.ImplementationType != null
                     && d.ImplementationType != timedPostType)
                 {
                     global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PostProcessorTypes.Add(d.ImplementationType);
+                        .PostProcessorTypes.Insert(0, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }

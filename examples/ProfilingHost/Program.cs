@@ -1,21 +1,27 @@
+// Host for the profiling generator (003): registers its components, calls the generated
+// AddMediatorProfiling(), lets MiniMediator do the mediator's part for one request, one notification
+// and one stream, and prints every profiling event, mapped by 006, as one JSON line.
+using System.Text.Json;
+using MediatorHost;
 using MelneLix.Mediator.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
+using ProfilingHost;
 
-var handler = new CountUsersHandler();
-Console.WriteLine(await handler.Handle(new CountUsers(), CancellationToken.None));
+using var listener = new ProfilingEventListener(dto => Console.WriteLine(JsonSerializer.Serialize(dto)));
 
-// A request on bare IRequest<T>: the analyzers report DSOFT006 here.
-public sealed record GetUser(int Id) : IRequest<string>;
+var services = new ServiceCollection();
+services.AddTransient<IRequestHandler<GetUser, string>, GetUserHandler>();
+services.AddTransient(typeof(IPipelineBehavior<,>), typeof(TimingBehavior<,>));
+services.AddTransient<IRequestPreProcessor<GetUser>, ValidateUser>();
+services.AddTransient<IRequestPostProcessor<GetUser, string>, AuditUser>();
+services.AddTransient<INotificationHandler<UserSeen>, GreetUser>();
+services.AddTransient<INotificationHandler<UserSeen>, CountVisit>();
+services.AddTransient<IStreamRequestHandler<ListUsers, string>, ListUsersHandler>();
+services.AddMediatorProfiling();
 
-// A query whose handler writes: the analyzers report DSOFT104 at the Add call.
-public sealed record CountUsers : IQuery<int>;
-
-public sealed class CountUsersHandler : IQueryHandler<CountUsers, int>
+var mediator = new MiniMediator(services.BuildServiceProvider());
+await mediator.Send<GetUser, string>(new GetUser(7));
+await mediator.Publish(new UserSeen(7));
+await foreach (var _ in mediator.CreateStream<ListUsers, string>(new ListUsers(3)))
 {
-    private readonly List<string> _seen = new();
-
-    public ValueTask<int> Handle(CountUsers request, CancellationToken cancellationToken)
-    {
-        _seen.Add(nameof(CountUsers));
-        return ValueTask.FromResult(_seen.Count);
-    }
 }
