@@ -9,8 +9,8 @@ internal readonly struct NotificationDispatchInfo : IEquatable<NotificationDispa
         string notificationType,
         string shortName,
         DispatchMode dispatchMode,
-        SnapshotList<HandlerInfo> handlers,
-        SnapshotList<CallSiteInfo> callSites,
+        ImmutableSequence<HandlerInfo> handlers,
+        ImmutableSequence<CallSiteInfo> callSites,
         string? notificationTypeFilePath,
         int? notificationTypeLine)
     {
@@ -39,13 +39,13 @@ internal readonly struct NotificationDispatchInfo : IEquatable<NotificationDispa
     public DispatchMode DispatchMode { get; }
 
     /// <summary>Handlers registered for this notification.</summary>
-    public SnapshotList<HandlerInfo> Handlers { get; }
+    public ImmutableSequence<HandlerInfo> Handlers { get; }
 
     /// <summary>
     /// Call sites that dispatch this notification type via <c>IMediator.Publish</c>
     /// or <c>IMediator.CreateStream</c>.
     /// </summary>
-    public SnapshotList<CallSiteInfo> CallSites { get; }
+    public ImmutableSequence<CallSiteInfo> CallSites { get; }
 
     /// <summary>
     /// Identity is the notification type name only. Entries with different dispatch modes, handlers

@@ -9,9 +9,9 @@ internal readonly struct PipelineModel : IEquatable<PipelineModel>
 {
     public PipelineModel(
         string assemblyName,
-        SnapshotList<RequestPipelineInfo> requestPipelines,
-        SnapshotList<NotificationDispatchInfo> notifications,
-        SnapshotList<StreamPipelineInfo> streams,
+        ImmutableSequence<RequestPipelineInfo> requestPipelines,
+        ImmutableSequence<NotificationDispatchInfo> notifications,
+        ImmutableSequence<StreamPipelineInfo> streams,
         PipelineSummary summary,
         ImmutableDictionary<string, ImmutableArray<CallSiteInfo>>? orphanCallSites = null)
     {
@@ -27,11 +27,11 @@ internal readonly struct PipelineModel : IEquatable<PipelineModel>
 
     public string AssemblyName { get; }
 
-    public SnapshotList<RequestPipelineInfo> RequestPipelines { get; }
+    public ImmutableSequence<RequestPipelineInfo> RequestPipelines { get; }
 
-    public SnapshotList<NotificationDispatchInfo> Notifications { get; }
+    public ImmutableSequence<NotificationDispatchInfo> Notifications { get; }
 
-    public SnapshotList<StreamPipelineInfo> Streams { get; }
+    public ImmutableSequence<StreamPipelineInfo> Streams { get; }
 
     public PipelineSummary Summary { get; }
 

@@ -1,0 +1,9 @@
+namespace MelneLix.Mediator.Diagnostics.Visualizer.Models;
+
+/// <summary>How a notification reaches its handlers.</summary>
+internal enum DispatchMode
+{
+    Sequential,
+    Parallel,
+    FireAndForget,
+}
