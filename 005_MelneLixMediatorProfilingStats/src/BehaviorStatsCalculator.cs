@@ -93,15 +93,16 @@ internal static class BehaviorStatsCalculator
                 byBt[btKey] = a;
             }
             a.Count++;
-            // A missing elapsed time counts as 0 ms, so it still raises Count and pulls the
-            // average down.
-            var ms = ev.ElapsedMs ?? 0;
-            // Running mean: after 10, 20, 30 ms the average goes 10, 15, 20.
-            a.AvgMs += (ms - a.AvgMs) / a.Count;
-            a.LastMs = ms;
+            // An event without an elapsed time still raises Count but adds no timing sample.
+            if (ev.ElapsedMs is double ms)
+            {
+                a.Dist.Add(ms);
+                // Running mean over the timed samples: after 10, 20, 30 ms the average goes 10, 15, 20.
+                a.AvgMs += (ms - a.AvgMs) / a.Dist.Count;
+                a.LastMs = ms;
+            }
             if (ev.IsSuccess == false) a.Errors++;
             if (!string.IsNullOrEmpty(ev.TimestampUtc) && EventText.TryParseUtc(ev.TimestampUtc, out _)) a.LastRunTimeUtc = ev.TimestampUtc;
-            a.Dist.Add(ms);
             if (!string.IsNullOrEmpty(ev.PipelineExecutionId)) execReq[ev.PipelineExecutionId!] = reqKey2;
         }
 

@@ -42,10 +42,10 @@ internal static class HandlerStatsCalculator
             if (name == "HandlerException" || ev.IsSuccess == false) a.Errors++;
 
             // Executions without an elapsed time still count but leave average, max and
-            // distribution alone, so AvgMs is divided by a count that includes them.
+            // distribution alone; AvgMs is the mean of the timed samples only.
             if (ev.ElapsedMs is double ms)
             {
-                a.AvgMs += (ms - a.AvgMs) / a.Executions;
+                a.AvgMs += (ms - a.AvgMs) / (a.Dist.Count + 1);
                 // MaxMs starts at 0, so if every value is negative it stays 0.
                 if (ms > a.MaxMs) a.MaxMs = ms;
                 a.LastMs = ms;

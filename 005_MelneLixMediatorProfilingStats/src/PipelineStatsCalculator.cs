@@ -79,9 +79,10 @@ internal static class PipelineStatsCalculator
                 && !string.IsNullOrEmpty(ev.ExecutionId)
                 && pipE2E.TryGetValue(ev.ExecutionId!, out var x) && x > 0)
                 elapsed = x;
+            // Untimed executions count but stay out of the average, which is over the timed samples.
             if (elapsed is double ms)
             {
-                a.AvgMs += (ms - a.AvgMs) / a.Executions;
+                a.AvgMs += (ms - a.AvgMs) / (a.Dist.Count + 1);
                 if (ms > a.MaxMs) a.MaxMs = ms;
                 a.LastMs = ms;
                 a.Dist.Add(ms);
