@@ -113,11 +113,16 @@ public static class ProfilerAnalyzer
         // Ties go to the first row in key order.
         var slowest = pipelines.OrderByDescending(p => p.AvgMs).First();
         var mostCalled = pipelines.OrderByDescending(p => p.Executions).First();
-        var last = pipelines
-            .Where(p => EventText.TryParseUtc(p.LastRunTimeUtc, out _))
-            .OrderByDescending(p => EventText.TryParseUtc(p.LastRunTimeUtc, out var at) ? at : default)
-            .Select(p => p.LastRunTimeUtc)
-            .FirstOrDefault();
+        string? last = null;
+        var lastAt = DateTimeOffset.MinValue;
+        foreach (var p in pipelines)
+        {
+            if (EventText.TryParseUtc(p.LastRunTimeUtc, out var at) && (last == null || at > lastAt))
+            {
+                last = p.LastRunTimeUtc;
+                lastAt = at;
+            }
+        }
 
         return new SummaryStat(pipelines.Sum(p => p.Executions), pipelines.Sum(p => p.Errors),
             slowest.Key, slowest.AvgMs, mostCalled.Key, mostCalled.Executions, last);
