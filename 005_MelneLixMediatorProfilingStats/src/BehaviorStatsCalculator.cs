@@ -172,7 +172,7 @@ internal static class BehaviorStatsCalculator
                         LastMs = a.LastMs,
                         AvgMs = a.AvgMs,
                         SelfMs = selfMap.TryGetValue(StripGlobal(a.BehaviorType), out var s) ? s : a.AvgMs,
-                        SelfSampleCount = a.Count,
+                        SelfSampleCount = a.Dist.Count,
                         Distribution = a.Dist.ToDistribution(),
                         LastRunTimeUtc = a.LastRunTimeUtc
                     });

@@ -36,6 +36,9 @@ foreach (var diagnostic in diagnostics)
 {
     var at = diagnostic.Location.GetLineSpan();
     Console.WriteLine($"{at.Path}({at.StartLinePosition.Line + 1},{at.StartLinePosition.Character + 1}): {diagnostic.Id}: {diagnostic.GetMessage()}");
+    // As in an IDE, only the ids the fix declares reach it.
+    if (!fix.FixableDiagnosticIds.Contains(diagnostic.Id))
+        continue;
     foreach (var action in await Actions(solution, diagnostic))
         Console.WriteLine($"    fix: {action.Title}");
 }

@@ -184,6 +184,7 @@ public class ProfilerAnalyzerTests
         Assert.Equal((3, 15.0), (model.Pipelines[0].Executions, model.Pipelines[0].AvgMs));
         var behavior = Assert.Single(model.BehaviorsByPipeline["A"]);
         Assert.Equal((3, 15.0, 2), (behavior.Count, behavior.AvgMs, behavior.Distribution.SampleCount));
+        Assert.Equal(2, behavior.SelfSampleCount);
     }
 
     [Fact]
