@@ -91,14 +91,11 @@ public static class ProfilerAnalyzer
         var timings = new StatsAccumulator();
         foreach (var ev in events)
         {
-            var name = EventText.NormName(ev.EventName);
-            if (name is not ("HandlerStop" or "HandlerException" or "StreamCompleted" or "NotificationPublished")) continue;
-            var key = EventText.ShortName(name == "NotificationPublished" ? ev.NotificationType : ev.RequestType);
-            if (string.IsNullOrWhiteSpace(key)) continue;
+            if (!PipelineStatsCalculator.TryReadExecution(ev, out _, out _, out var isError)) continue;
             if (!EventText.TryParseUtc(ev.TimestampUtc, out var at) || at < now - span || at > now) continue;
 
             calls++;
-            if (name == "HandlerException" || (name == "StreamCompleted" && ev.IsSuccess == false && ev.IsCancelled != true)) errors++;
+            if (isError) errors++;
             if (ev.ElapsedMs is double ms) timings.Add(ms);
         }
 
