@@ -27,33 +27,6 @@ internal static class PipelineStatsCalculator
         public int OverheadN;
     }
 
-    /// <summary>
-    /// Reads one event as an execution observation, as Compute and the rolling windows count them;
-    /// false for any other event.
-    /// </summary>
-    internal static bool TryReadExecution(ProfilingEvent ev, out string name, out string reqKey, out bool isError)
-    {
-        name = EventText.NormName(ev.EventName);
-        reqKey = "";
-        isError = false;
-        // Only HandlerStop/HandlerException, stream completions and published
-        // notifications count as execution observations.
-        if (name is not ("HandlerStop" or "HandlerException"
-                      or "StreamCompleted" or "NotificationPublished")) return false;
-
-        // Notifications are keyed by notification type and the rest by request type, so a
-        // notification and a request with the same short name share one entry.
-        reqKey = name == "NotificationPublished"
-            ? EventText.ShortName(ev.NotificationType)
-            : EventText.ShortName(ev.RequestType);
-        if (string.IsNullOrWhiteSpace(reqKey)) return false;
-
-        // A cancelled stream is not an error even when it reports failure; handler exceptions
-        // always count.
-        isError = name == "HandlerException" || (name == "StreamCompleted" && ev.IsSuccess == false && ev.IsCancelled != true);
-        return true;
-    }
-
     public static IReadOnlyDictionary<string, PipelineStat> Compute(IReadOnlyList<ProfilingEvent> events)
     {
         // Resolved pipeline elapsed time per execution id.
@@ -62,7 +35,18 @@ internal static class PipelineStatsCalculator
 
         foreach (var ev in events)
         {
-            if (!TryReadExecution(ev, out var name, out var reqKey, out var isError)) continue;
+            var name = EventText.NormName(ev.EventName);
+            // Only HandlerStop/HandlerException, stream completions and published
+            // notifications count as execution observations.
+            if (name is not ("HandlerStop" or "HandlerException"
+                          or "StreamCompleted" or "NotificationPublished")) continue;
+
+            // Notifications are keyed by notification type and the rest by request type, so a
+            // notification and a request with the same short name share one entry.
+            var reqKey = name == "NotificationPublished"
+                ? EventText.ShortName(ev.NotificationType)
+                : EventText.ShortName(ev.RequestType);
+            if (string.IsNullOrWhiteSpace(reqKey)) continue;
 
             if (!agg.TryGetValue(reqKey, out var a))
             {
@@ -83,6 +67,9 @@ internal static class PipelineStatsCalculator
             }
             else if (name == "StreamCompleted") a.IsStream = true;
 
+            // A cancelled stream is not an error even when it reports failure; handler exceptions
+            // always count.
+            var isError = name == "HandlerException" || (name == "StreamCompleted" && ev.IsSuccess == false && ev.IsCancelled != true);
             a.Executions++;
             if (isError) a.Errors++;
 

@@ -91,11 +91,14 @@ public static class ProfilerAnalyzer
         var timings = new StatsAccumulator();
         foreach (var ev in events)
         {
-            if (!PipelineStatsCalculator.TryReadExecution(ev, out _, out _, out var isError)) continue;
+            var name = EventText.NormName(ev.EventName);
+            if (name is not ("HandlerStop" or "HandlerException" or "StreamCompleted" or "NotificationPublished")) continue;
+            var key = EventText.ShortName(name == "NotificationPublished" ? ev.NotificationType : ev.RequestType);
+            if (string.IsNullOrWhiteSpace(key)) continue;
             if (!EventText.TryParseUtc(ev.TimestampUtc, out var at) || at < now - span || at > now) continue;
 
             calls++;
-            if (isError) errors++;
+            if (name == "HandlerException" || (name == "StreamCompleted" && ev.IsSuccess == false && ev.IsCancelled != true)) errors++;
             if (ev.ElapsedMs is double ms) timings.Add(ms);
         }
 
