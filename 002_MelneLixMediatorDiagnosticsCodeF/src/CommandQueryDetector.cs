@@ -19,19 +19,9 @@ namespace MelneLix.Mediator.Diagnostics.CodeFixes
             {
                 foreach (var sref in symbol.DeclaringSyntaxReferences)
                 {
-                    var path = sref.SyntaxTree.FilePath;
-                    // Trees without a readable file on disk are skipped, so in-memory documents
-                    // yield false.
-                    if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
-                        continue;
-
-                    var tree = CSharpSyntaxTree.ParseText(File.ReadAllText(path), path: "", cancellationToken: ct);
-                    // Takes the first type with this simple name anywhere in the file, so a nested
-                    // or same-named type earlier in the file can be checked instead.
-                    var type = tree.GetRoot(ct)
-                        .DescendantNodes()
-                        .OfType<TypeDeclarationSyntax>()
-                        .FirstOrDefault(t => t.Identifier.Text == symbol.Name);
+                    // Each declaration is read from the compilation's own tree, so unsaved edits and
+                    // documents without a file on disk count as they stand.
+                    var type = sref.GetSyntax(ct) as TypeDeclarationSyntax;
                     if (type?.BaseList == null)
                         continue;
 

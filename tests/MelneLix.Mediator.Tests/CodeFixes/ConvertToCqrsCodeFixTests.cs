@@ -90,7 +90,13 @@ public class ConvertToCqrsCodeFixTests
         var actions = await ActionsFor(project.GetDocument(diagnostic.Location.SourceTree)!, diagnostic);
 
         Assert.Equal(new[] { "Convert to ICommand<T> (write operation)", "Convert to IQuery<T> (read operation)" }, actions.Select(a => a.Title));
-        await AssertMigrated(await Apply(actions.Single(a => a.Title == title)), target);
+        var changed = await Apply(actions.Single(a => a.Title == title));
+        await AssertMigrated(changed, target);
+
+        // The converted request lives only in memory, and is offered no second conversion.
+        var converted = Doc(changed, "GetUser.cs");
+        var again = Diagnostic.Create(diagnostic.Descriptor, Location.Create((await converted.GetSyntaxTreeAsync())!, diagnostic.Location.SourceSpan));
+        Assert.Empty(await ActionsFor(converted, again));
     }
 
     [Fact]
