@@ -1771,7 +1771,9 @@ namespace MelneLix.Mediator.Profiling.Generated
     /// Runtime registry populated by <c>AddMediatorProfiling()</c>. The timed
     /// pre/post-processor wrappers iterate these lists at dispatch time so
     /// each inner processor emits a <c>BehaviorStart</c>/<c>BehaviorStop</c>
-    /// pair around its <c>Process()</c> invocation.
+    /// pair around its <c>Process()</c> invocation. The lists are static and the
+    /// sentinel is per service collection, so a type already parked by another
+    /// collection in the same process is not added again.
     /// </summary>
     internal static class TimedProcessorRegistry
     {
@@ -1875,8 +1877,10 @@ namespace Microsoft.Extensions.DependencyInjection
                     && !IsFrameworkComponent(d.ImplementationType))
                 {
                     // Insert at 0: scanning is reverse-order, so this restores outermost-first.
-                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PipelineBehaviorTypes.Insert(0, d.ImplementationType);
+                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                        .PipelineBehaviorTypes.Contains(d.ImplementationType))
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                            .PipelineBehaviorTypes.Insert(0, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
@@ -1908,8 +1912,10 @@ namespace Microsoft.Extensions.DependencyInjection
                     && d.ImplementationType != timedExceptionHandlerType)
                 {
                     // Insert at 0: scanning is reverse-order, so this restores the original registration order.
-                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .ExceptionHandlerTypes.Insert(0, d.ImplementationType);
+                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                        .ExceptionHandlerTypes.Contains(d.ImplementationType))
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                            .ExceptionHandlerTypes.Insert(0, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
@@ -1970,8 +1976,10 @@ namespace Microsoft.Extensions.DependencyInjection
                     && !IsFrameworkComponent(d.ImplementationType))
                 {
                     // Insert at 0: scanning is reverse-order, so this restores outermost-first.
-                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .StreamBehaviorTypes.Insert(0, d.ImplementationType);
+                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                        .StreamBehaviorTypes.Contains(d.ImplementationType))
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                            .StreamBehaviorTypes.Insert(0, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
@@ -2003,15 +2011,19 @@ namespace Microsoft.Extensions.DependencyInjection
                 if (svcOpen == preType && d.ImplementationType != null
                     && d.ImplementationType != timedPreType)
                 {
-                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PreProcessorTypes.Insert(0, d.ImplementationType);
+                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                        .PreProcessorTypes.Contains(d.ImplementationType))
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                            .PreProcessorTypes.Insert(0, d.ImplementationType);
                     services.RemoveAt(i);
                 }
                 else if (svcOpen == postType && d.ImplementationType != null
                     && d.ImplementationType != timedPostType)
                 {
-                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PostProcessorTypes.Insert(0, d.ImplementationType);
+                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                        .PostProcessorTypes.Contains(d.ImplementationType))
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
+                            .PostProcessorTypes.Insert(0, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
@@ -2044,6 +2056,9 @@ namespace Microsoft.Extensions.DependencyInjection
             var publisherType = typeof(global::MelneLix.Mediator.Abstractions.INotificationPublisher);
             var profilingPublisherType = typeof(global::MelneLix.Mediator.Profiling.Generated.ProfilingNotificationPublisher);
             global::System.Func<global::System.IServiceProvider, global::MelneLix.Mediator.Abstractions.INotificationPublisher>? innerFactory = null;
+            // The decorator takes the captured publisher's lifetime, so a scoped or transient one is
+            // resolved from the scope it serves and not cached once from the root provider.
+            var publisherLifetime = global::Microsoft.Extensions.DependencyInjection.ServiceLifetime.Singleton;
             for (int i = services.Count - 1; i >= 0; i--)
             {
                 var d = services[i];
@@ -2064,13 +2079,13 @@ namespace Microsoft.Extensions.DependencyInjection
                     innerFactory = sp => (global::MelneLix.Mediator.Abstractions.INotificationPublisher)
                         global::Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance(sp, t);
                 }
+                publisherLifetime = d.Lifetime;
                 services.RemoveAt(i);
                 break;
             }
             global::MelneLix.Mediator.Profiling.Generated.ProfilingNotificationPublisher.InnerFactory = innerFactory;
-            services.AddSingleton<
-                global::MelneLix.Mediator.Abstractions.INotificationPublisher,
-                global::MelneLix.Mediator.Profiling.Generated.ProfilingNotificationPublisher>();
+            services.Add(new global::Microsoft.Extensions.DependencyInjection.ServiceDescriptor(
+                publisherType, profilingPublisherType, publisherLifetime));
 
             return services;
         }

@@ -43,6 +43,11 @@ public sealed class GreetPostProcessor : IRequestPostProcessor<Greet, string>
     public ValueTask Process(Greet request, string response, CancellationToken cancellationToken) { request.Log.Add("post"); return default; }
 }
 
+public sealed class LastPostProcessor : IRequestPostProcessor<Greet, string>
+{
+    public ValueTask Process(Greet request, string response, CancellationToken cancellationToken) { request.Log.Add("last"); return default; }
+}
+
 public sealed class Explode : IRequest<int>
 {
     public List<string> Log { get; } = new();

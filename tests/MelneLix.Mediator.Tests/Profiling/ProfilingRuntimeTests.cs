@@ -20,21 +20,27 @@ public sealed class ProfilingFixture : IDisposable
     public ProfilingFixture()
     {
         _listener = new ProfilingEventListener(_events.Enqueue);
-        Services.AddTransient<IRequestHandler<Greet, string>, GreetHandler>();
-        Services.AddTransient(typeof(IPipelineBehavior<,>), typeof(AuditBehavior<,>));
-        Services.AddTransient<IRequestPreProcessor<Greet>, FirstPreProcessor>();
-        Services.AddTransient<IRequestPreProcessor<Greet>, SecondPreProcessor>();
-        Services.AddTransient<IRequestPostProcessor<Greet, string>, GreetPostProcessor>();
-        Services.AddTransient<IRequestHandler<Explode, int>, ExplodeHandler>();
-        Services.AddTransient<IRequestExceptionHandler<Explode, int>, LogOnlyExceptionHandler>();
-        Services.AddTransient<IRequestExceptionHandler<Explode, int>, HandlingExceptionHandler>();
-        Services.AddTransient<IRequestExceptionHandler<Explode, int>, LateExceptionHandler>();
-        Services.AddTransient<IStreamRequestHandler<CountTo, int>, CountToHandler>();
-        Services.AddTransient<IStreamPipelineBehavior<CountTo, int>, PassThroughStreamBehavior>();
-        Services.AddTransient<INotificationHandler<Joined>, WelcomeHandler>();
-        Services.AddTransient<INotificationHandler<Joined>, AuditJoinHandler>();
-        Services.AddMediatorProfiling();
+        AddComponents(Services).AddMediatorProfiling();
         Mediator = new MiniMediator(Services.BuildServiceProvider());
+    }
+
+    public static IServiceCollection AddComponents(IServiceCollection services)
+    {
+        services.AddTransient<IRequestHandler<Greet, string>, GreetHandler>();
+        services.AddTransient(typeof(IPipelineBehavior<,>), typeof(AuditBehavior<,>));
+        services.AddTransient<IRequestPreProcessor<Greet>, FirstPreProcessor>();
+        services.AddTransient<IRequestPreProcessor<Greet>, SecondPreProcessor>();
+        services.AddTransient<IRequestPostProcessor<Greet, string>, GreetPostProcessor>();
+        services.AddTransient<IRequestPostProcessor<Greet, string>, LastPostProcessor>();
+        services.AddTransient<IRequestHandler<Explode, int>, ExplodeHandler>();
+        services.AddTransient<IRequestExceptionHandler<Explode, int>, LogOnlyExceptionHandler>();
+        services.AddTransient<IRequestExceptionHandler<Explode, int>, HandlingExceptionHandler>();
+        services.AddTransient<IRequestExceptionHandler<Explode, int>, LateExceptionHandler>();
+        services.AddTransient<IStreamRequestHandler<CountTo, int>, CountToHandler>();
+        services.AddTransient<IStreamPipelineBehavior<CountTo, int>, PassThroughStreamBehavior>();
+        services.AddTransient<INotificationHandler<Joined>, WelcomeHandler>();
+        services.AddTransient<INotificationHandler<Joined>, AuditJoinHandler>();
+        return services;
     }
 
     public ServiceCollection Services { get; } = new();
@@ -60,11 +66,11 @@ public class ProfilingRuntimeTests(ProfilingFixture fixture) : IClassFixture<Pro
 
         Assert.Equal("hello", await fixture.Mediator.Send<Greet, string>(request));
 
-        Assert.Equal(new[] { "first", "second", "behavior", "handler", "post" }, request.Log);
+        Assert.Equal(new[] { "first", "second", "behavior", "handler", "post", "last" }, request.Log);
         var events = fixture.EventsOf(nameof(Greet));
         Assert.Equal(new[] { "GreetHandler" }, Names(events, "HandlerStart", e => e.HandlerType));
         Assert.Equal(new[] { "GreetHandler" }, Names(events, "HandlerStop", e => e.HandlerType));
-        var components = new[] { "FirstPreProcessor", "SecondPreProcessor", "AuditBehavior`2", "GreetPostProcessor" };
+        var components = new[] { "FirstPreProcessor", "SecondPreProcessor", "AuditBehavior`2", "GreetPostProcessor", "LastPostProcessor" };
         Assert.Equal(components, Names(events, "BehaviorStart", e => e.BehaviorType));
         Assert.Equal(components, Names(events, "BehaviorStop", e => e.BehaviorType));
         Assert.Single(events.Select(e => e.PipelineExecutionId).Distinct());
@@ -110,15 +116,22 @@ public class ProfilingRuntimeTests(ProfilingFixture fixture) : IClassFixture<Pro
         Assert.Equal(2, Assert.Single(events, e => e.EventName == "NotificationPublished").HandlerCount);
     }
 
+    private static Type[] Captured() =>
+    [
+        .. TimedProcessorRegistry.PreProcessorTypes, .. TimedProcessorRegistry.PostProcessorTypes, .. TimedProcessorRegistry.PipelineBehaviorTypes,
+        .. TimedProcessorRegistry.StreamBehaviorTypes, .. TimedProcessorRegistry.ExceptionHandlerTypes,
+    ];
+
     [Fact]
-    public void AddMediatorProfiling_twice_changes_nothing()
+    public void AddMediatorProfiling_twice_or_on_a_second_collection_changes_nothing()
     {
         var before = fixture.Services.ToArray();
-        var captured = TimedProcessorRegistry.PreProcessorTypes.Count + TimedProcessorRegistry.PipelineBehaviorTypes.Count;
+        var captured = Captured();
 
         fixture.Services.AddMediatorProfiling();
+        ProfilingFixture.AddComponents(new ServiceCollection()).AddMediatorProfiling();
 
         Assert.Equal(before, fixture.Services);
-        Assert.Equal(captured, TimedProcessorRegistry.PreProcessorTypes.Count + TimedProcessorRegistry.PipelineBehaviorTypes.Count);
+        Assert.Equal(captured, Captured());
     }
 }
