@@ -1,10 +1,7 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Text.RegularExpressions;
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 namespace MelneLix.Mediator.Diagnostics.CodeFixes

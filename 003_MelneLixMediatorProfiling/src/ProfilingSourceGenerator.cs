@@ -1771,12 +1771,20 @@ namespace MelneLix.Mediator.Profiling.Generated
     /// Runtime registry populated by <c>AddMediatorProfiling()</c>. The timed
     /// pre/post-processor wrappers iterate these lists at dispatch time so
     /// each inner processor emits a <c>BehaviorStart</c>/<c>BehaviorStop</c>
-    /// pair around its <c>Process()</c> invocation. The lists are static and the
-    /// sentinel is per service collection, so a type already parked by another
-    /// collection in the same process is not added again.
+    /// pair around its <c>Process()</c> invocation.
     /// </summary>
     internal static class TimedProcessorRegistry
     {
+        /// <summary>
+        /// Parks a captured type at the front, as the scans run in reverse. The lists are static and
+        /// the sentinel is per service collection, so a type already parked by another collection in
+        /// the same process is not added again.
+        /// </summary>
+        internal static void Park(global::System.Collections.Generic.List<global::System.Type> types, global::System.Type type)
+        {
+            if (!types.Contains(type)) types.Insert(0, type);
+        }
+
         internal static readonly global::System.Collections.Generic.List<global::System.Type> PreProcessorTypes
             = new global::System.Collections.Generic.List<global::System.Type>();
 
@@ -1877,10 +1885,8 @@ namespace Microsoft.Extensions.DependencyInjection
                     && !IsFrameworkComponent(d.ImplementationType))
                 {
                     // Insert at 0: scanning is reverse-order, so this restores outermost-first.
-                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PipelineBehaviorTypes.Contains(d.ImplementationType))
-                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                            .PipelineBehaviorTypes.Insert(0, d.ImplementationType);
+                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.Park(
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.PipelineBehaviorTypes, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
@@ -1912,10 +1918,8 @@ namespace Microsoft.Extensions.DependencyInjection
                     && d.ImplementationType != timedExceptionHandlerType)
                 {
                     // Insert at 0: scanning is reverse-order, so this restores the original registration order.
-                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .ExceptionHandlerTypes.Contains(d.ImplementationType))
-                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                            .ExceptionHandlerTypes.Insert(0, d.ImplementationType);
+                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.Park(
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.ExceptionHandlerTypes, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
@@ -1976,10 +1980,8 @@ namespace Microsoft.Extensions.DependencyInjection
                     && !IsFrameworkComponent(d.ImplementationType))
                 {
                     // Insert at 0: scanning is reverse-order, so this restores outermost-first.
-                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .StreamBehaviorTypes.Contains(d.ImplementationType))
-                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                            .StreamBehaviorTypes.Insert(0, d.ImplementationType);
+                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.Park(
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.StreamBehaviorTypes, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
@@ -2011,19 +2013,15 @@ namespace Microsoft.Extensions.DependencyInjection
                 if (svcOpen == preType && d.ImplementationType != null
                     && d.ImplementationType != timedPreType)
                 {
-                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PreProcessorTypes.Contains(d.ImplementationType))
-                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                            .PreProcessorTypes.Insert(0, d.ImplementationType);
+                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.Park(
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.PreProcessorTypes, d.ImplementationType);
                     services.RemoveAt(i);
                 }
                 else if (svcOpen == postType && d.ImplementationType != null
                     && d.ImplementationType != timedPostType)
                 {
-                    if (!global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                        .PostProcessorTypes.Contains(d.ImplementationType))
-                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry
-                            .PostProcessorTypes.Insert(0, d.ImplementationType);
+                    global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.Park(
+                        global::MelneLix.Mediator.Profiling.Generated.TimedProcessorRegistry.PostProcessorTypes, d.ImplementationType);
                     services.RemoveAt(i);
                 }
             }
